@@ -85,7 +85,7 @@ public partial class ExpenseDataJSON : System.Web.UI.Page
         try
         {
             string expenseList = Request.Params.Get("expenseList");
-            object objectResponse = JavaScriptConvert.DeserializeObject(expenseList, typeof(ExpenseDataObj));            
+            object objectResponse = JsonConvert.DeserializeObject(expenseList, typeof(ExpenseDataObj));            
             ExpenseDataObj expenseDataList = (ExpenseDataObj)objectResponse;
 
             StringBuilder expenseShopDatabulder = new StringBuilder();
@@ -156,7 +156,7 @@ public partial class ExpenseDataJSON : System.Web.UI.Page
         StringBuilder builder = new StringBuilder("{");
         if (!IsSuccess)
         {
-            builder.Append("\"status\":0, \"mesg\":" + JavaScriptConvert.ToString(mesg));
+            builder.Append("\"status\":0, \"mesg\":" + JsonConvert.ToString(mesg));
         }
         else
         {
