@@ -1,0 +1,13 @@
+CREATE TABLE IF NOT EXISTS expenseshopdata (
+  ExpenseShopDataID INT NOT NULL PRIMARY KEY,
+  ShopID INT NOT NULL,
+  ExpenseDataID INT NOT NULL,
+  ExpenseAmount DECIMAL(18,4) NOT NULL,
+  ExpenseMonth INT NOT NULL,
+  ExpenseYear INT NOT NULL,
+  InsertDate DATETIME NOT NULL,
+  UpdateDate DATETIME NOT NULL,
+  InputBy INT NOT NULL,
+  UpdateBy INT NOT NULL,
+  Deleted TINYINT NOT NULL DEFAULT 0
+);
