@@ -3,16 +3,15 @@
 cd "$(dirname "$0")/.." && dotnet build -v q -nologo || exit 1
 ./start.sh & server=$!
 trap 'kill $server; wait' EXIT
-until curl -s -o /dev/null 127.0.0.1:8080/; do sleep 1; done
 jar=$(mktemp) passed=0 failed=0
 post() { curl -s -b "$jar" -c "$jar" http://127.0.0.1:8080/src/expensedatajson.aspx "$@"; }
 rows() { mysql -N pos -e "SELECT ShopID, ExpenseDataID, ExpenseAmount, ExpenseMonth, ExpenseYear, InputBy, UpdateBy
   FROM expenseshopdata WHERE ShopID=901 ORDER BY ExpenseDataID" | tr '\t\n' ' ,'; }
 check() { if [ "$2" = "$3" ]; then passed=$((passed+1)); else failed=$((failed+1)); echo "FAIL $1: got '$2', want '$3'"; fi; }
 month='{"ExpenseMonth":4,"ExpenseYear":2026,"ExpenseDataList":['
-mysql pos -e "DELETE FROM expenseshopdata WHERE ShopID=901"
 
-curl -s -b "$jar" -c "$jar" '127.0.0.1:8080/stubs/signin.aspx?StaffID=42' >/dev/null
+for i in $(seq 60); do curl -sf -b "$jar" -c "$jar" '127.0.0.1:8080/stubs/signin.aspx?StaffID=42' && break; sleep 1; done
+mysql pos -e "DELETE FROM expenseshopdata WHERE ShopID=901"
 a=$(post --data-urlencode "expenseList=$month"'{"ShopId":901,"ExpenseDataId":1,"ExpenseAmount":"150.50"},{"ShopId":901,"ExpenseDataId":2,"ExpenseAmount":"20"}]}')
 b=$(post --data-urlencode "expenseList=$month"'{"ShopId":901,"ExpenseDataId":1,"ExpenseAmount":"99.99"}]}')
 check "save a month, then one item again" "$a $b $(rows)" \
