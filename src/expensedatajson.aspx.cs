@@ -122,11 +122,12 @@ public partial class ExpenseDataJSON : System.Web.UI.Page
                     expenseShopDatabulder.Append(",");
                 }
             }
+            MySqlTransaction mySl = conn.BeginTransaction();
             //delete first the expense of a certain month                      
             MySqlCommand dCommand = new MySqlCommand(expenseShopDeleteBuilder.ToString(), conn);
+            dCommand.Transaction = mySl;
             dCommand.ExecuteNonQuery();
 
-            MySqlTransaction mySl = conn.BeginTransaction();
             //save the expense
             MySqlCommand iCommand = new MySqlCommand(expenseShopDatabulder.ToString(), conn);
             foreach (MySqlParameter amountParam in amountParams)
@@ -143,6 +144,7 @@ public partial class ExpenseDataJSON : System.Web.UI.Page
             catch
             {
                 mySl.Rollback();
+                throw;
             }
 
             IsSuccess = true;

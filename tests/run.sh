@@ -18,6 +18,8 @@ check "save a month, then one item again" "$a $b $(rows)" \
   '{"status":1, "mesg":""} {"status":1, "mesg":""} 901 1 99.9900 4 2026 42 42,901 2 20.0000 4 2026 42 42,'
 
 before=$(rows)
+check "a failed insert" "$(post --data-urlencode "expenseList=$month"'{"ShopId":901,"ExpenseDataId":1,"ExpenseAmount":"1000000000000000"}]}' |
+  grep -c '"status":0, "mesg":"..*"') $(rows)" "1 $before"
 check "no expenseList" "$(post -d x=1 | grep -c '"status":0, "mesg":"..*"') $(rows)" "1 $before"
 
 echo "$passed passed, $failed failed"
