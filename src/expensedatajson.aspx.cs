@@ -69,7 +69,7 @@ public partial class ExpenseDataJSON : System.Web.UI.Page
     protected void Page_Load(object sender, EventArgs e)
     {
         conn = dbUtil.EstablishConnection();
-        SaveExpeseShopData();       
+        SaveExpenseShopData();       
     }
 
     
@@ -78,7 +78,7 @@ public partial class ExpenseDataJSON : System.Web.UI.Page
         conn.Close();
     }
 
-    protected void SaveExpeseShopData()
+    protected void SaveExpenseShopData()
     {
         String mesg = "";
         bool IsSuccess = false;
@@ -88,11 +88,11 @@ public partial class ExpenseDataJSON : System.Web.UI.Page
             object objectResponse = JsonConvert.DeserializeObject(expenseList, typeof(ExpenseDataObj));            
             ExpenseDataObj expenseDataList = (ExpenseDataObj)objectResponse;
 
-            StringBuilder expenseShopDatabulder = new StringBuilder();
+            StringBuilder expenseShopDataBuilder = new StringBuilder();
             StringBuilder expenseShopDeleteBuilder = new StringBuilder();
             List<MySqlParameter> amountParams = new List<MySqlParameter>();
 
-            expenseShopDatabulder.Append("INSERT INTO expenseshopdata VALUES");
+            expenseShopDataBuilder.Append("INSERT INTO expenseshopdata VALUES");
             int maxShopExpenseDataId = GetMaxExpenseShopData();
             for (int i = 0; i < expenseDataList.ExpenseDataList.Count; i++)
             {
@@ -106,20 +106,20 @@ public partial class ExpenseDataJSON : System.Web.UI.Page
                 //SAVE
                 amountParams.Add(new MySqlParameter("?amount" + i,
                     Convert.ToDecimal(expenseDataList.ExpenseDataList[i].ExpenseAmount)));
-                expenseShopDatabulder.Append("(");
-                expenseShopDatabulder.Append(maxShopExpenseDataId + " ," + expenseDataList.ExpenseDataList[i].ShopId + ", " +
+                expenseShopDataBuilder.Append("(");
+                expenseShopDataBuilder.Append(maxShopExpenseDataId + " ," + expenseDataList.ExpenseDataList[i].ShopId + ", " +
                     expenseDataList.ExpenseDataList[i].ExpenseDataId + "," + 
                     "?amount" + i + ", " +
                     expenseDataList.ExpenseMonth + ", " + expenseDataList.ExpenseYear + ", '"+
                     DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", dateProvider) + "', ");
-                expenseShopDatabulder.Append("'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", dateProvider) + "', " + 
+                expenseShopDataBuilder.Append("'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", dateProvider) + "', " + 
                     "?staffId, ?staffId, 0");
 
-                expenseShopDatabulder.Append(")");
+                expenseShopDataBuilder.Append(")");
                 maxShopExpenseDataId++;
                 if (i < expenseDataList.ExpenseDataList.Count - 1)
                 {
-                    expenseShopDatabulder.Append(",");
+                    expenseShopDataBuilder.Append(",");
                 }
             }
             MySqlTransaction mySl = conn.BeginTransaction();
@@ -129,7 +129,7 @@ public partial class ExpenseDataJSON : System.Web.UI.Page
             dCommand.ExecuteNonQuery();
 
             //save the expense
-            MySqlCommand iCommand = new MySqlCommand(expenseShopDatabulder.ToString(), conn);
+            MySqlCommand iCommand = new MySqlCommand(expenseShopDataBuilder.ToString(), conn);
             foreach (MySqlParameter amountParam in amountParams)
             {
                 iCommand.Parameters.Add(amountParam);
