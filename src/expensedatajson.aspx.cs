@@ -122,10 +122,10 @@ public partial class ExpenseDataJSON : System.Web.UI.Page
                     expenseShopDataBuilder.Append(",");
                 }
             }
-            MySqlTransaction mySl = conn.BeginTransaction();
+            MySqlTransaction transaction = conn.BeginTransaction();
             //delete first the expense of a certain month                      
             MySqlCommand dCommand = new MySqlCommand(expenseShopDeleteBuilder.ToString(), conn);
-            dCommand.Transaction = mySl;
+            dCommand.Transaction = transaction;
             dCommand.ExecuteNonQuery();
 
             //save the expense
@@ -135,15 +135,15 @@ public partial class ExpenseDataJSON : System.Web.UI.Page
                 iCommand.Parameters.Add(amountParam);
             }
             iCommand.Parameters.Add(new MySqlParameter("?staffId", Session["StaffID"].ToString()));
-            iCommand.Transaction = mySl;
+            iCommand.Transaction = transaction;
             try
             {
                 iCommand.ExecuteNonQuery();
-                mySl.Commit();
+                transaction.Commit();
             }
             catch
             {
-                mySl.Rollback();
+                transaction.Rollback();
                 throw;
             }
 
@@ -173,7 +173,7 @@ public partial class ExpenseDataJSON : System.Web.UI.Page
     }
     protected int GetMaxExpenseShopData()
     {
-        int maxTransactOutsideId = 0;
+        int maxExpenseShopDataId = 0;
         string dQuery = "SELECT MAX(ExpenseShopDataID) AS MaxExpenseShopDataID FROM expenseshopdata \n ";
 
         MySqlCommand dCommand = new MySqlCommand(dQuery, conn);
@@ -183,11 +183,11 @@ public partial class ExpenseDataJSON : System.Web.UI.Page
             {
                 if (dReader["MaxExpenseShopDataID"] != DBNull.Value)
                 {
-                    maxTransactOutsideId =
+                    maxExpenseShopDataId =
                         Convert.ToInt32(dReader["MaxExpenseShopDataID"]);
                 }
             }
         }
-        return maxTransactOutsideId + 1;
+        return maxExpenseShopDataId + 1;
     }
 }
