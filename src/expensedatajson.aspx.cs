@@ -85,8 +85,7 @@ public partial class ExpenseDataJSON : System.Web.UI.Page
         try
         {
             string expenseList = Request.Params.Get("expenseList");
-            object objectResponse = JsonConvert.DeserializeObject(expenseList, typeof(ExpenseDataObj));            
-            ExpenseDataObj expenseDataList = (ExpenseDataObj)objectResponse;
+            ExpenseDataObj expenseDataList = JsonConvert.DeserializeObject<ExpenseDataObj>(expenseList);
 
             StringBuilder expenseShopDataBuilder = new StringBuilder();
             StringBuilder expenseShopDeleteBuilder = new StringBuilder();
